@@ -101,7 +101,7 @@ namespace DBus.Notifiers
                     "org.freedesktop.timedate1",
                     new ObjectPath("/org/freedesktop/timedate1"));
 
-                IDisposable d = await _proxy.WatchPropertiesChangedAsync(
+                IDisposable d = await _proxy.WatchPropertiesAsync(
                     changes =>
                     {
                         // A change set that lacks Timezone yields null, so only signals that carry

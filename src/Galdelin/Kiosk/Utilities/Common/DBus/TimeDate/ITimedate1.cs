@@ -16,6 +16,6 @@ namespace Galdelin.Kiosk.Utilities.Common.DBus.TimeDate
         /// Calls action with each PropertiesChanged batch; disposing the returned handle ends the
         /// watch.
         /// </summary>
-        Task<IDisposable> WatchPropertiesChangedAsync(Action<PropertyChanges> action, Action<Exception>? onError = null);
+        Task<IDisposable> WatchPropertiesAsync(Action<PropertyChanges> action, Action<Exception>? onError = null);
     }
 }
