@@ -37,6 +37,21 @@ namespace Galdelin.Kiosk.DBus.Tests
             return done();
         }
 
+        private static int OpenTimerfds() =>
+            new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Count(f => f.LinkTarget == "anon_inode:[timerfd]");
+
+        [Fact]
+        public async Task StopReleasesTheTimerfdWithoutAClockSet()
+        {
+            int before = OpenTimerfds();
+            using var host = await TestHost.StartKioskHostAsync((_, _) => { });
+            for (int i = 0; i < 50 && OpenTimerfds() == before; i++) await Task.Delay(100);
+
+            await host.StopAsync();
+            for (int i = 0; i < 20 && OpenTimerfds() > before; i++) await Task.Delay(100);
+            Assert.Equal(before, OpenTimerfds());
+        }
+
         [Fact]
         public async Task ClockSetRaisesTimeChanged()
         {

@@ -38,8 +38,8 @@ namespace DBus.Notifiers
         private Connection _connection;
         private ITimedate1? _proxy;
         /// <summary>
-        /// Tells the kernel loop to stop; the loop checks it once per pass, after each read
-        /// returns.
+        /// Tells the kernel loop to stop; cancelling wakes a pending read, and the loop checks it
+        /// once per pass, after each read returns.
         /// </summary>
         private CancellationTokenSource? _kernelMonitorCts;
 
@@ -173,7 +173,8 @@ namespace DBus.Notifiers
 
                 // An absolute expiry at the largest seconds value a pointer-sized field can hold
                 // (long.MaxValue in a 64-bit process, int.MaxValue in a 32-bit one) means the
-                // timer never expires by itself; the read only wakes through cancellation.
+                // timer never expires by itself; the read wakes when the clock is set or the token
+                // is cancelled.
                 long farFutureSec = Environment.Is64BitProcess ? long.MaxValue : int.MaxValue;
                 var spec = new Itimerspec();
                 spec.it_value.tv_sec = (IntPtr)farFutureSec;
@@ -192,10 +193,18 @@ namespace DBus.Notifiers
                 // A timerfd read needs a buffer of at least eight bytes, the size of its
                 // expiration counter.
                 byte[] buffer = new byte[8];
+                // Cancelling re-arms the timer to expire at once, so that the read returns.
+                CancellationTokenRegistration wake = token.Register(() =>
+                {
+                    var now = new Itimerspec();
+                    now.it_value.tv_nsec = (IntPtr)1;
+                    timerfd_settime(fd, 0, ref now, IntPtr.Zero);
+                });
                 IntPtr readBytes = read(fd, buffer, (UIntPtr)buffer.Length);
                 // Captured before close, because close also records its own last error and would
                 // overwrite the one from read.
                 int error = Marshal.GetLastWin32Error();
+                wake.Dispose();
                 close(fd);
 
                 // Any other outcome, such as a successful read or a different error, starts a new
