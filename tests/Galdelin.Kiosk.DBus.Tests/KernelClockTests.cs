@@ -45,10 +45,16 @@ namespace Galdelin.Kiosk.DBus.Tests
         {
             int before = OpenTimerfds();
             using var host = await TestHost.StartKioskHostAsync((_, _) => { });
-            for (int i = 0; i < 50 && OpenTimerfds() == before; i++) await Task.Delay(100);
+            for (int i = 0; i < 50 && OpenTimerfds() == before; i++)
+            {
+                await Task.Delay(100);
+            }
 
             await host.StopAsync();
-            for (int i = 0; i < 20 && OpenTimerfds() > before; i++) await Task.Delay(100);
+            for (int i = 0; i < 20 && OpenTimerfds() > before; i++)
+            {
+                await Task.Delay(100);
+            }
             Assert.Equal(before, OpenTimerfds());
         }
 
