@@ -1,9 +1,9 @@
 /*
  * Stand-in for systemd-timedated, which can't run on machines without systemd (and whose
  * SetTimezone would rewrite the machine's /etc/localtime). It owns org.freedesktop.timedate1 on the
- * bus that Address.System names (DBUS_SYSTEM_BUS_ADDRESS), holds Timezone and NTP, and emits
- * PropertiesChanged with the new value whenever SetTimezone or SetNTP stores one. It never touches
- * the machine's time zone or clock.
+ * bus that Address.System names (DBUS_SYSTEM_BUS_ADDRESS) and emits PropertiesChanged with the
+ * value that each SetTimezone or SetNTP call is given. It never touches the machine's time zone or
+ * clock.
  */
 using Tmds.DBus;
 
@@ -23,26 +23,19 @@ public interface ITimedated : IDBusObject
 
 class Timedated : ITimedated
 {
-    private readonly Dictionary<string, object> _properties = new()
-    {
-        ["Timezone"] = TimeZoneInfo.Local.Id,
-        ["NTP"] = false,
-    };
-
     public event Action<PropertyChanges>? PropertiesChanged;
 
     public ObjectPath ObjectPath => new ObjectPath("/org/freedesktop/timedate1");
 
-    public Task SetTimezoneAsync(string timezone, bool interactive) => Store("Timezone", timezone);
+    public Task SetTimezoneAsync(string timezone, bool interactive) => Emit("Timezone", timezone);
 
-    public Task SetNTPAsync(bool enable, bool interactive) => Store("NTP", enable);
+    public Task SetNTPAsync(bool enable, bool interactive) => Emit("NTP", enable);
 
     public Task<IDisposable> WatchPropertiesAsync(Action<PropertyChanges> handler) =>
         SignalWatcher.AddAsync(this, nameof(PropertiesChanged), handler);
 
-    private Task Store(string name, object value)
+    private Task Emit(string name, object value)
     {
-        _properties[name] = value;
         PropertiesChanged?.Invoke(PropertyChanges.ForProperty(name, value));
         return Task.CompletedTask;
     }
